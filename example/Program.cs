@@ -13,6 +13,7 @@ static class Program
         Application.persistentDataPath = Path.GetFullPath(Environment.GetEnvironmentVariable("PERSISTENT_DATA_PATH") ?? "PersistentData");
         AppConst.SetConfig(File.ReadAllText(Path.Combine(Application.streamingAssetsPath, "config.json")));
         AppConst.UpdateMode = Environment.GetEnvironmentVariable("UPDATE_MODE") == "1";
+        AppConst.DownloadHost = Environment.GetEnvironmentVariable("DOWNLOAD_HOST") ?? AppConst.DownloadHost;
 
         bool? result = null;
         var downloader = AppUpdateAndDownloader.Instance;

@@ -569,6 +569,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 
                     if (System.IO.File.Exists(updateFile))
                     {
+                        System.IO.Compression.ZipFile.ExtractToDirectory(updateFile, dataPath, true);
                         System.IO.File.Delete(updateFile);
                     }
                 }
@@ -758,6 +759,8 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 
         _currentSonApp = sonAppName;
         _currentVersion = version;
+
+        StartCoroutine(DownloadNextApp());
     }
 
     private IEnumerator DownloadNextApp()
@@ -771,6 +774,28 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 
             yield break;
         }
+
+        yield return CheckFirebaseUrl();
+
+        var zipFile = Application.persistentDataPath + "/" + _currentSonApp + ".zip";
+
+        yield return _DownLoad(_currentVersion + _server + _currentSonApp + ".zip", zipFile, (obj) =>
+        {
+            if (OnProgress != null)
+                OnProgress(obj);
+        }, null, null, true);
+
+        if (_isError)
+        {
+            if (OnFail != null)
+                OnFail(_currentSonApp);
+            yield break;
+        }
+
+        System.IO.Compression.ZipFile.ExtractToDirectory(zipFile, Application.persistentDataPath, true);
+
+        if (OnComplete != null)
+            OnComplete(_currentSonApp);
     }
 
     public void CancelDownload()
@@ -890,7 +915,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
         _isError = false;
         _total = 0;
 
-        string url = "http://203.0.113.10/" + fileUrl;
+        string url = "http://" + LuaFramework.AppConst.DownloadHost + "/" + fileUrl;
         var host = GetRealUrl();
 
         if (localUrl.IndexOf(Application.persistentDataPath) == -1)

@@ -25,6 +25,7 @@ namespace LuaFramework {
         /// </summary>
         private static Config _config = new Config();
         public static bool UpdateMode = false;
+        public static string DownloadHost = "203.0.113.10";         //文件下载服务器
         public static bool DebugMode = true;                        //调试模式-用于内部测试
 		public const bool LuaByteMode = false;                       //Lua字节码模式-默认关闭 
         public static Config config { get { return _config; } }
