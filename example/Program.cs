@@ -49,8 +49,8 @@ static class Program
                 var loading = Loading.Create(args[1], 0f, args.Length > 2 && args[2] == "ad");
                 loading.OnLoadStart += (Loading l) => { Console.WriteLine("OnLoadStart"); l.isLuaReady = true; };
                 loading.OnLoading += (Loading l) => Console.WriteLine("OnLoading");
-                loading.OnLoadEnd += (Loading l) => Console.WriteLine("OnLoadEnd, scene " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
-                loading.OnRemoved += (Loading l) => { Console.WriteLine("OnRemoved"); result = true; };
+                loading.OnLoadEnd += (Loading l) => Console.WriteLine("OnLoadEnd, scene " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name + " (from " + Loading.prevSceneName + ")");
+                loading.OnRemoved += (Loading l) => { Console.WriteLine("OnRemoved; Loading.current " + (Loading.current == null ? "cleared" : "set")); result = true; };
                 break;
             default:
                 Console.WriteLine("commands: init | update APP VERSION | download APP VERSION | file APP URL LOCAL [zip] | delete APP | installed APP | load SCENE [ad]");

@@ -588,7 +588,7 @@ namespace UnityEngine
         static readonly Dictionary<string, int> s_values = new Dictionary<string, int>();
         static string s_file;
 
-        static string File
+        static Dictionary<string, int> Values
         {
             get
             {
@@ -597,43 +597,37 @@ namespace UnityEngine
                 {
                     s_file = file;
                     s_values.Clear();
-                    if (System.IO.File.Exists(file))
+                    foreach (var line in File.Exists(file) ? File.ReadAllLines(file) : new string[0])
                     {
-                        foreach (var line in System.IO.File.ReadAllLines(file))
-                        {
-                            var kv = line.Split('=');
-                            s_values[kv[0]] = int.Parse(kv[1]);
-                        }
+                        var kv = line.Split('=');
+                        s_values[kv[0]] = int.Parse(kv[1]);
                     }
                 }
 
-                return file;
+                return s_values;
             }
         }
 
         public static int GetInt(string key, int defaultValue)
         {
             int value;
-            return File != null && s_values.TryGetValue(key, out value) ? value : defaultValue;
+            return Values.TryGetValue(key, out value) ? value : defaultValue;
         }
 
         public static void SetInt(string key, int value)
         {
-            if (File != null)
-            {
-                s_values[key] = value;
-            }
+            Values[key] = value;
         }
 
         public static void Save()
         {
             var lines = new List<string>();
-            foreach (var kv in s_values)
+            foreach (var kv in Values)
             {
                 lines.Add(kv.Key + "=" + kv.Value);
             }
 
-            System.IO.File.WriteAllLines(File, lines);
+            File.WriteAllLines(s_file, lines);
         }
     }
 
