@@ -437,15 +437,10 @@ namespace UnityEngine
 
         internal static void LoadScene(string sceneName)
         {
+            // Destroying a root takes its children with it.
             foreach (var go in objects.ToArray())
             {
-                var root = go.transform;
-                while (root.parent != null)
-                {
-                    root = root.parent;
-                }
-
-                if (!root.gameObject.kept)
+                if (ReferenceEquals(go.transform.parent, null) && !go.kept)
                 {
                     Object.Destroy(go);
                 }
