@@ -397,10 +397,11 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
         {
             var www = new WWW(srcFile);
             yield return www;
-            if (www.isDone)
+            if (www.error == null)
             {
                 System.IO.File.WriteAllBytes(desFile, www.bytes);
             }
+            www.Dispose();
             yield return 0;
         }
         else
@@ -471,7 +472,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
             }
         }
 
-        var listUrl = "https://" + GetRealUrl() + _DownloadUrl + app + ".txt?v=" + System.DateTime.Now.ToString("yyyymmddhhmmss");
+        var listUrl = "https://" + GetRealUrl() + _DownloadUrl + app + ".txt?v=" + System.DateTime.Now.ToString("yyyyMMddHHmmss");
 
         Debug.Log("Download..." + listUrl);
 

@@ -219,6 +219,7 @@ public class Loading : MonoBehaviour
 
     public void OnInterstitialAdsAdsRemoved(AdType adType)
     {
+        PluginManager.Instance.OnAdsWillRemoveHandler -= this.OnInterstitialAdsAdsRemoved;
         m_InterstitialAdsIsShow = true;
     }
 
