@@ -464,11 +464,9 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
                     continue;
                 }
 
-                var sss = files[i].Split('|');
-                var k = sss[0];
-                var v = sss[1];
+                var keyValue = files[i].Split('|');
 
-                oldFileKV[k] = v;
+                oldFileKV[keyValue[0]] = keyValue[1];
             }
         }
 
