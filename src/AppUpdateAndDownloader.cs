@@ -487,26 +487,26 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
             yield break;
         }
 
-        var files2 = _request.request.downloadHandler.text.Split('\n');
+        var remoteFiles = _request.request.downloadHandler.text.Split('\n');
         _request.Dispose();
 
         var updateCount = 0;
 
         var dataPath = Application.persistentDataPath + "/";
 
-        if (files2 != null && files2.Length > 0)
+        if (remoteFiles != null && remoteFiles.Length > 0)
         {
-            var len = files2.Length;
+            var len = remoteFiles.Length;
 
 
             for (int i = 0; i < len; i++)
             {
-                if (files2[i].Length < 3)
+                if (remoteFiles[i].Length < 3)
                 {
                     continue;
                 }
 
-                var keyValue = files2[i].Split('|');
+                var keyValue = remoteFiles[i].Split('|');
                 var f = keyValue[0];
                 var localfile = (dataPath + f).Trim();
 
@@ -581,13 +581,13 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
         }
 
 
-        Array.Reverse(files2);
+        Array.Reverse(remoteFiles);
 
-        var _updateFiles = new System.Collections.Generic.List<string>();
+        var updateFiles = new System.Collections.Generic.List<string>();
 
         var haveUpdate = false;
 
-        if (files2 != null && files2.Length > 0)
+        if (remoteFiles != null && remoteFiles.Length > 0)
         {
             if (updateCount > 0 && _currentSonApp != "mainapp")
             {
@@ -596,16 +596,16 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
                 PluginManager.Instance.analyticsPlugin.SendEvent("update_start", dic);
             }
 
-            var len = files2.Length;
+            var len = remoteFiles.Length;
 
             for (int i = 0; i < len; i++)
             {
-                if (files2[i].Length < 3)
+                if (remoteFiles[i].Length < 3)
                 {
                     continue;
                 }
 
-                var keyValue = files2[i].Split('|');
+                var keyValue = remoteFiles[i].Split('|');
                 var f = keyValue[0];
                 var localfile = (dataPath + f).Trim();
 
@@ -614,7 +614,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
                     continue;
                 }
 
-                _updateFiles.Add(localfile);
+                updateFiles.Add(localfile);
 
                 var path = Path.GetDirectoryName(localfile);
 
@@ -690,9 +690,9 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
         yield return new WaitForEndOfFrame();
 
         //成功后将.lua_ 变成正式的lua文件
-        for (var i = 0; i < _updateFiles.Count; i++)
+        for (var i = 0; i < updateFiles.Count; i++)
         {
-            var updateFile = _updateFiles[i];
+            var updateFile = updateFiles[i];
 
             if (System.IO.File.Exists(updateFile + "_"))
             {
@@ -707,12 +707,12 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 
         yield return new WaitForEndOfFrame();
 
-        _updateFiles.Clear();
-        _updateFiles = null;
+        updateFiles.Clear();
+        updateFiles = null;
 
         yield return new WaitForEndOfFrame();
 
-        System.IO.File.WriteAllLines(localConfig, files2);
+        System.IO.File.WriteAllLines(localConfig, remoteFiles);
 
         oldFileKV.Clear();
         oldFileKV = null;
