@@ -290,17 +290,17 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
                 continue;
             }
 
-            var fs = file.Split('|');
+            var keyValue = file.Split('|');
 
             var canCopy = true;
 
-            var u = Application.persistentDataPath + "/" + fs[0];
+            var localfile = Application.persistentDataPath + "/" + keyValue[0];
 
-            if (System.IO.File.Exists(u))
+            if (System.IO.File.Exists(localfile))
             {
-                var localMd5 = LuaFramework.Util.md5file(u);
+                var localMd5 = LuaFramework.Util.md5file(localfile);
 
-                if (fs[1].Equals(localMd5))
+                if (keyValue[1].Equals(localMd5))
                 {
                     canCopy = false;
 
@@ -308,7 +308,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
                 }
                 else
                 {
-                    File.Delete(u);
+                    File.Delete(localfile);
                 }
             }
 
@@ -316,13 +316,13 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
             {
                 if (Application.platform == RuntimePlatform.Android)
                 {
-                    yield return StartCoroutine(CopyFile(ResManager.streamingAssetPath + fs[0],
-                        Application.persistentDataPath + "/" + fs[0]));
+                    yield return StartCoroutine(CopyFile(ResManager.streamingAssetPath + keyValue[0],
+                        Application.persistentDataPath + "/" + keyValue[0]));
                 }
                 else
                 {
-                    yield return StartCoroutine(CopyFile(Application.streamingAssetsPath + "/" + fs[0],
-                        Application.persistentDataPath + "/" + fs[0]));
+                    yield return StartCoroutine(CopyFile(Application.streamingAssetsPath + "/" + keyValue[0],
+                        Application.persistentDataPath + "/" + keyValue[0]));
                 }
             }
 
