@@ -29,8 +29,8 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 
     private string GetHostingName()
     {
-        var less = Application.platform == RuntimePlatform.IPhonePlayer ? string.Empty : "g";
-        return "storyapp-" + _currentSonApp + less + "-" + (PluginManager.Instance.internalSDk.isTestMode() ? "test-" : string.Empty);
+        var plat = Application.platform == RuntimePlatform.IPhonePlayer ? string.Empty : "g";
+        return "storyapp-" + _currentSonApp + plat + "-" + (PluginManager.Instance.internalSDk.isTestMode() ? "test-" : string.Empty);
     }
 
     private const string HOSTING = ".firebaseapp.com/";
